@@ -385,7 +385,7 @@ namespace StraftatTelemetry
         {
             var sb = new StringBuilder();
             sb.AppendLine("STRAFTAT Telemetry recording, recorder " + TelemetryPlugin.Version + ", game " + Application.version + ", started " + _startedAt.ToString("yyyy-MM-dd HH:mm:ss"));
-            sb.AppendLine("anonymized=" + (TelemetryPlugin.Anonymize.Value ? "1" : "0") + " sampleRate=" + TelemetryPlugin.SampleRate.Value + " role=" + Net.Role());
+            sb.AppendLine("anonymized=" + (TelemetryPlugin.Anonymize.Value ? "1" : "0") + " sampleRate=" + TelemetryPlugin.SampleRate.Value + " role=" + Net.Role() + " ping=" + Net.PingMs());
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.straftatbots.offlinebots"))
                 sb.AppendLine("NOTE: the Offline Bots mod is installed (opponents named botN are bots).");
             if (final)

@@ -28,4 +28,20 @@ public class MatchTests : PluginTest
         Assert.InRange(rows.Length - 1, 1250, 1270);
         Assert.Contains("SPAWN #1 at (0.0,0.0,0.0)", files["01_Crossroads_events.txt"]);
     }
+
+    [Fact]
+    public void Match_txt_carries_the_network_role_and_ping_the_host_reports()
+    {
+        FishNet.InstanceFinder.IsHostStarted = false; FishNet.InstanceFinder.TimeManager = null;
+        Start("Recording.MinMatchSeconds=0");
+        LoadMap("Crossroads");
+        Assert.Contains("role=client ping=-1", File.ReadAllText(Path.Combine(LiveFolder(), "match.txt")));
+
+        FishNet.InstanceFinder.IsHostStarted = true;
+        FishNet.InstanceFinder.TimeManager = new FishNet.Managing.Timing.TimeManager { RoundTripTime = 42 };
+        Play(1f);
+        var meta = Quit()["match.txt"];
+        FishNet.InstanceFinder.IsHostStarted = false; FishNet.InstanceFinder.TimeManager = null;
+        Assert.Contains("role=host ping=42", meta);
+    }
 }
