@@ -36,12 +36,17 @@ public static class World
         f.playerPickupScript = body.AddComponent<PlayerPickup>();
         f.isGrounded = true;
         body.AddComponent<PlayerHealth>();
-        var client = new GameObject("ClientInstance").AddComponent<ClientInstance>();
+        // A player's client instance lives across maps, as the game's network objects do.
+        if (!ClientInstance.playerInstances.TryGetValue(id, out var client) || !client)
+        {
+            client = new GameObject("ClientInstance").AddComponent<ClientInstance>();
+            Object.DontDestroyOnLoad(client);
+            client.PlayerSpawner = client.gameObject.AddComponent<PlayerSpawner>();
+            ClientInstance.playerInstances[id] = client;
+        }
         client.PlayerId = id; client.PlayerName = name;
-        client.PlayerSpawner = client.gameObject.AddComponent<PlayerSpawner>();
         client.PlayerSpawner.player = f;
         body.AddComponent<PlayerValues>().playerClient = client;
-        ClientInstance.playerInstances[id] = client;
         if (local) { ClientInstance.Instance = client; Settings.Instance.localPlayer = f; }
         return f;
     }

@@ -44,4 +44,81 @@ public class MatchTests : PluginTest
         FishNet.InstanceFinder.IsHostStarted = false; FishNet.InstanceFinder.TimeManager = null;
         Assert.Contains("role=host ping=42", meta);
     }
+
+    [Fact]
+    public void Plugin_start_reads_its_settings_creates_the_folder_and_says_it_is_ready()
+    {
+        var log = new StringWriter();
+        var console = System.Console.Out;
+        System.Console.SetOut(log);
+        try { Start("Recording.AutoRecord=false", "Keys.PauseResume=F7"); }
+        finally { System.Console.SetOut(console); }
+        Host.Frame();
+
+        Assert.True(Directory.Exists(Recordings));
+        Assert.Contains("STRAFTAT Telemetry 0.1.6 ready. Recordings: " + Recordings, log.ToString());
+        Assert.Contains(GUI.Drawn, d => d.StartsWith("STRAFTAT Telemetry 0.1.6: press F7 to record.  F7 pause/resume   F3 mark a moment   F6 open recordings"));
+    }
+
+    [Fact]
+    public void Leftover_folders_are_zipped_at_start_or_deleted_when_they_hold_no_samples()
+    {
+        var crashed = Path.Combine(Recordings, "_recording_20260101_120000");
+        var empty = Path.Combine(Recordings, "_recording_20260101_130000");
+        Directory.CreateDirectory(crashed);
+        Directory.CreateDirectory(empty);
+        File.WriteAllText(Path.Combine(crashed, "01_Crossroads_samples.csv"), "t,x\n1,2\n");
+        File.WriteAllText(Path.Combine(empty, "match.txt"), "header");
+
+        Start();
+
+        Assert.Empty(Directory.GetDirectories(Recordings));
+        var zip = Assert.Single(Directory.GetFiles(Recordings));
+        Assert.Equal("STRAFTAT_20260101_120000_recovered.zip", Path.GetFileName(zip));
+        Assert.Equal("t,x\n1,2\n", Read(zip)["01_Crossroads_samples.csv"]);
+    }
+
+    [Fact]
+    public void Closing_the_game_ends_the_match_and_writes_the_zip_before_returning()
+    {
+        Start("Recording.MinMatchSeconds=0");
+        LoadMap("Crossroads");
+        Play(1f);
+        Application.Quit();
+
+        Assert.Null(LiveFolder());
+        Assert.Contains("(game closed)", Read(Assert.Single(Directory.GetFiles(Recordings, "*.zip")))["match.txt"]);
+    }
+
+    [Fact]
+    public void A_match_shorter_than_MinMatchSeconds_is_discarded()
+    {
+        Start("Recording.MinMatchSeconds=5");
+        LoadMap("Crossroads");
+        Play(4f);
+        SceneManager.LoadScene("MainMenu");
+
+        Assert.Empty(Directory.GetFileSystemEntries(Recordings));
+    }
+
+    [Fact]
+    public void Maps_of_one_match_become_numbered_segments_and_name_the_zip()
+    {
+        Start("Recording.MinMatchSeconds=0");
+        foreach (var scene in new[] { "Crossroads", "Crossroads", "LoadingScene", "Harbor", "VictoryScene", "Warehouse", "Lighthouse" })
+        {
+            if (scene.EndsWith("Scene")) SceneManager.LoadScene(scene); else LoadMap(scene);
+            Play(0.5f);
+        }
+        SceneManager.LoadScene("MainMenu");
+        var files = Read(WaitForZip());
+
+        Assert.EndsWith("_Crossroads+Harbor+Warehouse+1more.zip", WaitForZip());
+        Assert.Equal(new[] { "01_Crossroads", "02_Harbor", "03_Warehouse", "04_Lighthouse" },
+            files.Keys.Where(k => k.EndsWith("_events.txt")).Select(k => k.Replace("_events.txt", "")).OrderBy(k => k));
+        Assert.Equal(9, files.Count);
+        Assert.Contains("SPAWN #2", files["01_Crossroads_events.txt"]);
+        Assert.Contains("left the map (LoadingScene)", files["01_Crossroads_events.txt"]);
+        Assert.Contains("  #4 Lighthouse: ", files["match.txt"]);
+    }
 }
