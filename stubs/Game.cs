@@ -16,7 +16,7 @@ public class FirstPersonController : MonoBehaviour
     public bool IsSliding { get; set; }
     public bool CanWallJump { get; set; }
     public int wallJumpsCount, maxWallJumps = 3;
-    public float forceFactor = 1f, walkSpeed = 7f, jumpForce = 6f;
+    public float forceFactor = 1f;
     public InputAction move = new InputAction(), jump = new InputAction(), run = new InputAction(), crouch = new InputAction(),
         leanLeft = new InputAction(), leanRight = new InputAction(), fire1 = new InputAction(), fire2 = new InputAction(),
         zoom = new InputAction(), reload = new InputAction();

@@ -67,7 +67,6 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 
@@ -189,7 +188,7 @@ namespace UnityEngine
     {
         public Collider collider;
         public float distance;
-        public Vector3 point, normal;
+        public Vector3 normal;
     }
 
     public static class Physics
@@ -225,7 +224,7 @@ namespace UnityEngine
                 if (miss || axis < 0 || enter < 0f || enter > maxDistance) continue;
                 var normal = Vector3.zero;
                 if (axis == 0) normal.x = -Math.Sign(dir[0]); else if (axis == 1) normal.y = -Math.Sign(dir[1]); else normal.z = -Math.Sign(dir[2]);
-                results[n++] = new RaycastHit { collider = box, distance = enter, point = origin + d * enter, normal = normal };
+                results[n++] = new RaycastHit { collider = box, distance = enter, normal = normal };
             }
             return n;
         }
@@ -284,12 +283,6 @@ namespace UnityEngine
             GUI.Drawn.Clear();
             foreach (var b in Behaviours()) Call(b, "OnGUI");
             Down.Clear();
-        }
-
-        // Plays frames for the given seconds.
-        public static void Run(float seconds, float dt = 1f / 60f)
-        {
-            for (float t = 0f; t < seconds; t += dt) Frame(dt);
         }
 
         internal static List<MonoBehaviour> Behaviours() =>
