@@ -507,7 +507,7 @@ namespace StraftatTelemetry
                 // -1 below 0.5 m/s, where the direction of motion has no useful angle.
                 float along = n2.sqrMagnitude > 0.001f && hspeed.sqrMagnitude > 0.25f ? Vector3.Angle(hspeed, -n2.normalized) : -1f;
                 float side = Vector3.Dot(Vector3.Cross(fwd, -n2), Vector3.up);
-                _pending = new PendingAfter { At = Time.time + 0.15f, SpeedBefore = hs, Line = $"WALLJUMP #{wj} of max {c.maxWallJumps}: view vs wall {F1(facing)} deg ({(facing < 0 ? "?" : facing < 15 ? "facing the wall: climb" : side >= 0f ? "wall on the left" : "wall on the right")}), " +
+                _pending = new PendingAfter { At = Time.time + 0.15f, SpeedBefore = hs, Line = $"WALLJUMP #{wj} of max {c.maxWallJumps}: view vs wall {F1(facing)} deg ({(facing < 0 ? "?" : facing < 15 ? "facing the wall: climb" : side >= 0f ? "wall on the right" : "wall on the left")}), " +
                           $"velocity vs wall {(along < 0f ? "n/a (not moving)" : F1(along) + " deg")}, wall touched {F2(Time.time - _canWallSince)} s before, airborne {F2(Time.time - _airSince)} s, " +
                           $"{F1(pos.y - _takeoffPos.y)} m above take-off, vy {F1(v.y)}, {Hold()}, {In()}" };
             }

@@ -54,6 +54,10 @@ public class RecordingTests : PluginTest
         Me.jump.Set(0f); Me.crouch.Set(0f); Me.isCrouching = Me.IsSliding = false;
         SetPrivate(Me, "wallPointNormal", new Vector3(0f, 0f, -1f)); Me.CanWallJump = true; Me.wallJumpsCount = 1;
         Move(0.3f, new Vector3(0f, 3f, 4f));
+        SetPrivate(Me, "wallPointNormal", new Vector3(-1f, 0f, 0f)); Me.wallJumpsCount = 2;
+        Move(0.3f, new Vector3(0f, 3f, 4f));
+        SetPrivate(Me, "wallPointNormal", new Vector3(1f, 0f, 0f)); Me.wallJumpsCount = 3;
+        Move(0.3f, new Vector3(0f, 3f, 4f));
         Me.isGrounded = true;
         Move(0.3f, new Vector3(0f, 0f, 3f));
         Me.isGrounded = false;
@@ -69,6 +73,7 @@ public class RecordingTests : PluginTest
 
         foreach (var e in new[] { "] SPAWN #1 at", "] PLAYER PARAMS: isGrounded=1", "] MAP ITEMS: none", "] JUMP: speed 6.0, vy 5.0", "-> 6.0 m/s 0.15 s later",
             "] LAND: ", "] SLIDE start: speed 9.0, on the ground", "] SLIDE JUMP 0.5", "] SLIDE end: ", "] WALLJUMP #1 of max 3: view vs wall 0.0 deg (facing the wall: climb)",
+            "] WALLJUMP #2 of max 3: view vs wall 90.0 deg (wall on the right)", "] WALLJUMP #3 of max 3: view vs wall 90.0 deg (wall on the left)",
             "] LEFT GROUND (walked/slid off a ledge): speed 3.0", "] BOOST 3.0 -> 15.0 m/s", "] LADDER on: speed 15.0", "] LADDER off", "] SLOPE SLIDE start (steep, no crouch needed)", "] SLOPE SLIDE end" })
             Assert.Contains(e, events);
     }
