@@ -62,9 +62,9 @@ Play(30f, t =>
     if (at(9f)) World.LookAt(me, other.playerCamera.transform.position);
     me.fire1.Set(at(9.5f) ? 1f : 0f);
     if (at(9.5f)) gun.currentAmmo--;
-    if (at(9.6f)) other.GetComponent<PlayerHealth>().health -= 30f;
+    if (at(9.6f)) { other.GetComponent<PlayerHealth>().health -= 30f; Settings.Instance.bodyshotsAmount++; }
     if (at(12f)) Host.Press(KeyCode.F3);
-    if (at(14f)) { other.GetComponent<PlayerHealth>().health = 0f; pause.WriteLog("<color=red>{PLAYER_NAME}:{2}</color> was killed by {PLAYER_NAME}:{1}"); }
+    if (at(14f)) { other.GetComponent<PlayerHealth>().health = 0f; pause.WriteLog("<color=red>{PLAYER_NAME}:{2}</color> was killed by {PLAYER_NAME}:{1}"); Settings.Instance.killsAmount++; }
 });
 SceneManager.LoadScene("LoadingScene");
 Play(1f, t => { });

@@ -5,10 +5,12 @@ using UnityEngine;
 public static class World
 {
     // The game's managers: settings (with the local player), game, score and pause (kill feed).
+    // Settings, with its stat counters, lives across maps as the game's does.
     public static PauseManager Managers()
     {
+        if (!Settings.Instance) Object.DontDestroyOnLoad(new GameObject("Settings").AddComponent<Settings>());
         var go = new GameObject("Managers");
-        go.AddComponent<Settings>(); go.AddComponent<GameManager>(); go.AddComponent<ScoreManager>();
+        go.AddComponent<GameManager>(); go.AddComponent<ScoreManager>();
         return go.AddComponent<PauseManager>();
     }
 

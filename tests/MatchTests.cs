@@ -15,6 +15,7 @@ public class MatchTests : PluginTest
         Assert.StartsWith("STRAFTAT Telemetry recording", File.ReadAllText(Path.Combine(live, "match.txt")));
         Assert.True(File.Exists(Path.Combine(live, "01_Crossroads_samples.csv")) && File.Exists(Path.Combine(live, "01_Crossroads_events.txt")));
 
+        Settings.Instance.killsAmount++;
         Play(21f);
         SceneManager.LoadScene("MainMenu");
         var zip = WaitForZip();
@@ -23,6 +24,7 @@ public class MatchTests : PluginTest
         Assert.False(Directory.Exists(live));
         var files = Read(zip);
         Assert.Contains("(back in the menu)", files["match.txt"]);
+        Assert.Contains("game stat counters this match: headshotsAmount=0 bodyshotsAmount=0 killsAmount=1 ", files["match.txt"]);
         var rows = Lines(files["01_Crossroads_samples.csv"]);
         Assert.StartsWith("t,x,y,z,", rows[0]);
         Assert.InRange(rows.Length - 1, 1250, 1270);
