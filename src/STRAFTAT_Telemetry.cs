@@ -105,6 +105,8 @@ namespace StraftatTelemetry
         static DateTime _startedAt;
         static int _opps, _mates, _bots, _kills, _deaths, _roundsWon;
         static float[] _statsAtStart;
+        // Set by the pause/resume key in the menu with AutoRecord off: the next map starts a match.
+        static bool _recordNextMap;
 
         static readonly HashSet<string> NonGameplay = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "MainMenu", "VictoryScene", "DontDestroyOnLoad", "EmptyScene", "LoadingScene", "Loading" };
@@ -124,9 +126,9 @@ namespace StraftatTelemetry
             // Loading and victory scenes close the current map's segment but keep the match open,
             // so the next map joins the same zip.
             if (NonGameplay.Contains(scene)) { CloseSegment("left the map (" + scene + ")"); return; }
-            // With AutoRecord off, a match starts only through TogglePause. Once started, later
-            // maps keep recording.
-            if (!TelemetryPlugin.AutoRecord.Value && !InMatch) return;
+            // With AutoRecord off, a match starts only through TogglePause, on the current map or,
+            // pressed in the menu, on the next one. Once started, later maps keep recording.
+            if (!TelemetryPlugin.AutoRecord.Value && !InMatch && !_recordNextMap) return;
             if (!InMatch) StartMatch();
             OpenSegment(scene);
         }
@@ -137,7 +139,7 @@ namespace StraftatTelemetry
             {
                 // Manual recording started from the menu: grab whatever map we're on.
                 string map = CurrentGameplayScene();
-                if (map == null) { TelemetryRunner.Notify("Telemetry: not in a match yet. Recording starts with the next map."); return; }
+                if (map == null) { _recordNextMap = true; TelemetryRunner.Notify("Telemetry: not in a match yet. Recording starts with the next map."); return; }
                 StartMatch();
                 OpenSegment(map);
                 Paused = false;
@@ -192,6 +194,7 @@ namespace StraftatTelemetry
             _segIndex = 0; _marks = 0; _sampledSeconds = 0; _opps = _mates = _bots = 0; _kills = _deaths = _roundsWon = 0;
             Cost.Reset();
             Paused = false;
+            _recordNextMap = false;
             SegmentLines.Clear(); Maps.Clear(); Labels.Clear(); PendingKillFeed.Clear();
             // A snapshot of the game's counters. The final match.txt prints end minus start, so
             // counts from earlier matches drop out.

@@ -10,9 +10,6 @@ public class KeyTests : PluginTest
     public void Pause_key_starts_a_manual_recording_then_pauses_and_resumes_it()
     {
         Start("Recording.AutoRecord=false", "Recording.MinMatchSeconds=0");
-        SceneManager.LoadScene("MainMenu");
-        Press(KeyCode.F4);
-        Assert.Contains("Telemetry: not in a match yet. Recording starts with the next map.", GUI.Drawn);
         LoadMap("Crossroads");
         Play(0.5f);
         Assert.Null(LiveFolder());
@@ -24,12 +21,18 @@ public class KeyTests : PluginTest
         Play(2f);
         Press(KeyCode.F4);
         Play(1f);
-        var files = Quit();
+        SceneManager.LoadScene("MainMenu");
+        var files = Read(WaitForZip());
 
         var times = Lines(files["01_Crossroads_samples.csv"]).Skip(1).Select(r => float.Parse(r.Split(',')[0], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         Assert.InRange(times.Zip(times.Skip(1), (a, b) => b - a).Max(), 2f, 2.1f);
         Assert.Contains("] PAUSED (F4)", files["01_Crossroads_events.txt"]);
         Assert.Contains("] RESUMED (F4)", files["01_Crossroads_events.txt"]);
+
+        Press(KeyCode.F4);
+        Assert.Contains("Telemetry: not in a match yet. Recording starts with the next map.", GUI.Drawn);
+        LoadMap("Harbor");
+        Assert.NotNull(LiveFolder());
     }
 
     [Fact]
