@@ -45,6 +45,8 @@ namespace StraftatTelemetry
 
         private void Drain()
         {
+            // One drain at a time: Dispose's drain waits for a batch the thread is still writing.
+            lock (_out)
             try
             {
                 bool any = false;
@@ -60,9 +62,9 @@ namespace StraftatTelemetry
             _stop = true;
             _wake.Set();
             // If the thread hasn't finished within 3 s, leftover lines are drained on the calling
-            // thread.
+            // thread once its current batch is written.
             if (!_thread.Join(3000)) Drain();
-            try { _out.Flush(); _out.Dispose(); } catch { }
+            try { lock (_out) { _out.Flush(); _out.Dispose(); } } catch { }
             _wake.Close();
         }
     }
