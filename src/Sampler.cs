@@ -197,7 +197,7 @@ namespace StraftatTelemetry
             _csv = new LineWriter(basePath + "_samples.csv");
             _ev = new LineWriter(basePath + "_events.txt");
             _csv.WriteLine(Header());
-            _ev.WriteLine($"STRAFTAT telemetry events, map {map} (#{index}), started {DateTime.Now:yyyy-MM-dd HH:mm:ss}, recorder 0.1.6, game {Application.version}");
+            _ev.WriteLine($"STRAFTAT telemetry events, map {map} (#{index}), started {DateTime.Now:yyyy-MM-dd HH:mm:ss}, recorder {TelemetryPlugin.Version}, game {Application.version}");
             _ev.WriteLine("Times: seconds since this map started (same clock as the samples file). Angles in degrees. Speeds: horizontal m/s unless marked 3D.");
             _ev.WriteLine();
             Event($"MAP {map}: gravity {F1(Physics.gravity.y)}, timeScale {F2(Time.timeScale)}, {MapFeatures()}");
