@@ -75,8 +75,8 @@ namespace StraftatTelemetry
         private readonly HashSet<string> _dumpedWeapons = new HashSet<string>();
         private string _lastGoneItem = "-";
 
-        private InputAction _aInteract, _aDrop, _aChang;
-        private Action<InputAction.CallbackContext> _onInteract, _onDrop, _onChang;
+        private InputAction _aInteract, _aDrop, _aChange;
+        private Action<InputAction.CallbackContext> _onInteract, _onDrop, _onChange;
 
         private readonly List<FirstPersonController> _found = new List<FirstPersonController>();
         private static readonly AccessTools.FieldRef<FirstPersonController, Vector3> WallNormalR = Ref<Vector3>("wallPointNormal");
@@ -347,12 +347,12 @@ namespace StraftatTelemetry
             try
             {
                 // Read by reflection; a missing field gives null and no subscription.
-                _aInteract = Get<InputAction>(InteractF, _pk, null); _aDrop = Get<InputAction>(DropF, _pk, null); _aChang = Get<InputAction>(ChangeF, _pk, null);
+                _aInteract = Get<InputAction>(InteractF, _pk, null); _aDrop = Get<InputAction>(DropF, _pk, null); _aChange = Get<InputAction>(ChangeF, _pk, null);
                 // Kept in fields so Unsubscribe removes the same delegate instances.
-                _onInteract = ctx => KeyEvent("interact"); _onDrop = ctx => KeyEvent("drop"); _onChang = ctx => KeyEvent("switch");
+                _onInteract = ctx => KeyEvent("interact"); _onDrop = ctx => KeyEvent("drop"); _onChange = ctx => KeyEvent("switch");
                 if (_aInteract != null) _aInteract.performed += _onInteract;     // handlers exit immediately while paused, so no pause checks here
                 if (_aDrop != null) _aDrop.performed += _onDrop;
-                if (_aChang != null) _aChang.performed += _onChang;
+                if (_aChange != null) _aChange.performed += _onChange;
             }
             catch (Exception e) { Warn("subscribe", e); }
         }
@@ -363,11 +363,11 @@ namespace StraftatTelemetry
             {
                 if (_aInteract != null && _onInteract != null) _aInteract.performed -= _onInteract;
                 if (_aDrop != null && _onDrop != null) _aDrop.performed -= _onDrop;
-                if (_aChang != null && _onChang != null) _aChang.performed -= _onChang;
+                if (_aChange != null && _onChange != null) _aChange.performed -= _onChange;
             }
             catch { }
             // Clearing the actions makes a second Unsubscribe do nothing.
-            _aInteract = _aDrop = _aChang = null;
+            _aInteract = _aDrop = _aChange = null;
         }
 
         private void KeyEvent(string key)
@@ -515,12 +515,12 @@ namespace StraftatTelemetry
             if (!grounded && _wasGrounded)
             {
                 // A jump key press just before, or rising faster than 2 m/s
-                bool dry = (jumpDown && Time.time - _jumpAt < 0.25f) || v.y > 2f;
+                bool jumped = (jumpDown && Time.time - _jumpAt < 0.25f) || v.y > 2f;
                 // The take-off point and air timer are reset only for a real jump or after at
                 // least 0.1 s on the ground, so a brief touch without a jump continues the earlier
                 // airtime.
-                if (dry || Time.time - _groundedAt > 0.1f) { _airSince = Time.time; _takeoffPos = pos; _takeoffSpeed = hs; }
-                if (dry)
+                if (jumped || Time.time - _groundedAt > 0.1f) { _airSince = Time.time; _takeoffPos = pos; _takeoffSpeed = hs; }
+                if (jumped)
                 {
                     // A jump counts as a slide jump while sliding or slope sliding, or within 0.2
                     // s after a slide ended.
@@ -611,8 +611,8 @@ namespace StraftatTelemetry
                         if (g == null || now.Contains(g)) continue;
                         // Dropped means still active and no longer under any player's hierarchy.
                         // Anything else is logged as GONE and remembered for naming later hits.
-                        bool gone = g && g.activeInHierarchy && g.transform.root.GetComponentInChildren<FirstPersonController>() == null;
-                        if (gone)
+                        bool dropped = g && g.activeInHierarchy && g.transform.root.GetComponentInChildren<FirstPersonController>() == null;
+                        if (dropped)
                         {
                             _drops++;
                             // Pos and DropPos start equal; Pos is updated while the drop is
@@ -622,7 +622,7 @@ namespace StraftatTelemetry
                             Event($"DROP {rec.Name} (ammo {Ammo(g)}) from the {(g == _right ? "right" : "left")} hand: speed {F1(HSpeed())}, {(_self.isGrounded ? "grounded" : "airborne " + F2(Time.time - _airSince) + " s")}, item {F1(rec.Height)} m above the ground, {F1(Vector3.Distance(rec.Pos, pos))} m from you");
                         }
                         else _lastGoneItem = ItemName(g);
-                        if (!gone)
+                        if (!dropped)
                             Event($"GONE {ItemName(g)} from the {(g == _right ? "right" : "left")} hand (thrown, used up, placed or broken)");
                     }
                     foreach (var g in now)
@@ -644,8 +644,8 @@ namespace StraftatTelemetry
                               (weaponScript != null ? $", maxWallJumps {weaponScript.maxWallJumps}, moveFactor {F2(weaponScript.movementFactor)}, jumpFactor {F2(weaponScript.jumpFactor)}, wallJumpFactor {F2(weaponScript.wallJumpFactor)}" : "") +
                               $", speed {F1(HSpeed())}, {(_self.isGrounded ? "grounded" : "airborne")}{reGrab}");
                         // All weapon parameters once per weapon type and map
-                        string sortkey = Map + "|" + ItemName(g);
-                        if (weaponScript != null && _dumpedWeapons.Add(sortkey))
+                        string weaponKey = Map + "|" + ItemName(g);
+                        if (weaponScript != null && _dumpedWeapons.Add(weaponKey))
                             Event("WEAPON PARAMS " + ItemName(g) + " (" + weaponScript.GetType().Name + "): " + Fields(weaponScript, 60));
                     }
                 }
@@ -700,15 +700,15 @@ namespace StraftatTelemetry
                 float recent = Mathf.Min(Time.time - _lastShotAt, Time.time - _lastAttackAt);
                 string weapon = _right != null ? ItemName(_right) : _lastGoneItem + " (thrown/placed)";
                 // Only affects the wording of kill, death and suicide lines.
-                string others = _others.Any(o => o.Label != null && o.Label.StartsWith("bot")) ? " [offline bots run on your PC, so this counter may be the bot's]" : "";
+                string botNote = _others.Any(o => o.Label != null && o.Label.StartsWith("bot")) ? " [offline bots run on your PC, so this counter may be the bot's]" : "";
                 string mot = "you " + F1(HSpeed()) + " m/s " + (_self.isGrounded ? "grounded" : "airborne " + F2(Time.time - _airSince) + " s") + (_wasSliding || _wasSlope ? " sliding" : "");
                 switch (StatNames[i])
                 {
                     case "headshotsAmount": _headshots += d; Event($"HIT HEAD x{d} with {weapon} ({F2(recent)} s after your last shot/attack): {mot}{who}"); break;
                     case "bodyshotsAmount": _bodyshots += d; Event($"HIT BODY x{d} with {weapon} ({F2(recent)} s after your last shot/attack): {mot}{who}"); break;
-                    case "killsAmount": Event($"KILL (game counter) with {weapon}: {mot}{who}{others}"); break;
-                    case "deathsAmount": Event("DEATH (game counter)" + others); break;
-                    case "suicidesAmount": Event("SUICIDE (game counter: fall, own explosive...)" + others); break;
+                    case "killsAmount": Event($"KILL (game counter) with {weapon}: {mot}{who}{botNote}"); break;
+                    case "deathsAmount": Event("DEATH (game counter)" + botNote); break;
+                    case "suicidesAmount": Event("SUICIDE (game counter: fall, own explosive...)" + botNote); break;
                     case "noscope": Event("NOSCOPE (game counter)"); break;
                     case "rocketJumps": Event("ROCKET JUMP (game counter): " + mot + ", vy " + F1(_vel.y)); break;
                     default: Event($"COUNTER {StatNames[i]} +{d}"); break;
