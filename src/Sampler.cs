@@ -118,7 +118,7 @@ namespace StraftatTelemetry
         }
 
         /// <summary>
-        /// Null when the field does not exist; G then returns its fallback, so a missing field
+        /// Null when the field does not exist; Get then returns its fallback, so a missing field
         /// gives a default value instead of an exception.
         /// </summary>
         private static AccessTools.FieldRef<FirstPersonController, T> Ref<T>(string name)
@@ -127,7 +127,7 @@ namespace StraftatTelemetry
             catch { return null; }
         }
 
-        private static T G<T>(AccessTools.FieldRef<FirstPersonController, T> r, FirstPersonController f, T fallback)
+        private static T Get<T>(AccessTools.FieldRef<FirstPersonController, T> r, FirstPersonController f, T fallback)
         {
             try { return r != null && f != null ? r(f) : fallback; } catch { return fallback; }
         }
@@ -333,7 +333,7 @@ namespace StraftatTelemetry
             // Seeded from the new body so the first frame reports no take-off or landing; slide
             // states start false, so a body already sliding logs a slide start.
             _wasGrounded = c.isGrounded; _wasSliding = false; _wasSlope = false; _wasCanWall = c.CanWallJump;
-            _wasWallJumps = c.wallJumpsCount; _wasLadder = G(LadderR, c, false);
+            _wasWallJumps = c.wallJumpsCount; _wasLadder = Get(LadderR, c, false);
             _groundedAt = _canWallSince = _slideSince = _airSince = Time.time;
             _takeoffPos = _prevPos = c.transform.position; _prevPosT = Time.time; _vel = Vector3.zero;
             _pending = null; _leftGroundPending = false;
@@ -425,9 +425,9 @@ namespace StraftatTelemetry
             float jump = Read(c.jump), crouch = Read(c.crouch), fire1 = Read(c.fire1), zoom = Read(c.zoom);
             // Analog values above 0.1 count as pressed.
             bool crouchDown = crouch > 0.1f, jumpDown = jump > 0.1f, fireDown = fire1 > 0.1f, zoomDown = zoom > 0.1f;
-            bool grounded = c.isGrounded, canWall = c.CanWallJump, ladder = G(LadderR, c, false);
+            bool grounded = c.isGrounded, canWall = c.CanWallJump, ladder = Get(LadderR, c, false);
             int wj = c.wallJumpsCount;
-            float slideTimer = G(SlideTimerR, c, 0f);
+            float slideTimer = Get(SlideTimerR, c, 0f);
             var sl = c.slopeSlideScript;
             bool slopeNow = sl != null && (sl.isCrouchSlopeSliding || sl.isSteepSlopeSliding);
 
@@ -499,7 +499,7 @@ namespace StraftatTelemetry
             if (wj > _wasWallJumps)
             {
                 _wallJumps++;
-                var n = G(WallNormalR, c, Vector3.zero);
+                var n = Get(WallNormalR, c, Vector3.zero);
                 var n2 = new Vector3(n.x, 0f, n.z);
                 // -1 when the wall normal has almost no horizontal part; below 15 degrees the view
                 // points into the wall.
@@ -580,7 +580,7 @@ namespace StraftatTelemetry
             _wasFire = fireDown; _wasZoom = zoomDown;
 
             // These capture this frame's input values and are only valid inside this call.
-            string In() => $"input move=({F1(mv.x)},{F1(mv.y)}) sprintMode={(G(FuncSprintR, c, false) ? 1 : 0)} crouch={(crouchDown ? 1 : 0)}";
+            string In() => $"input move=({F1(mv.x)},{F1(mv.y)}) sprintMode={(Get(FuncSprintR, c, false) ? 1 : 0)} crouch={(crouchDown ? 1 : 0)}";
             string Hold() => "holding " + ItemName(_right);
         }
 
@@ -999,7 +999,7 @@ namespace StraftatTelemetry
             try { if (c.move != null) mv = c.move.ReadValue<Vector2>(); } catch { }
             var sl = c.slopeSlideScript;
             bool canWall = c.CanWallJump;
-            var wn = canWall ? G(WallNormalR, c, Vector3.zero) : Vector3.zero;
+            var wn = canWall ? Get(WallNormalR, c, Vector3.zero) : Vector3.zero;
             var fwd = Quaternion.Euler(0f, c.transform.eulerAngles.y, 0f) * Vector3.forward;
             Ground(pos, out float ga, out float dh);
 
@@ -1013,14 +1013,14 @@ namespace StraftatTelemetry
             Q(F(v.x)); Q(F(v.y)); Q(F(v.z)); Q(F(v.magnitude)); Q(F(new Vector2(v.x, v.z).magnitude));
             B(c.isGrounded);
             Q(F1(c.transform.eulerAngles.y)); Q(F1(pitch)); Q(F(mv.x)); Q(F(mv.y));
-            Q(F(Read(c.jump))); Q(F(Read(c.run))); B(G(FuncSprintR, c, false)); Q(F(Read(c.crouch)));
+            Q(F(Read(c.jump))); Q(F(Read(c.run))); B(Get(FuncSprintR, c, false)); Q(F(Read(c.crouch)));
             Q(F(Read(c.leanLeft))); Q(F(Read(c.leanRight))); Q(F(Read(c.fire1))); Q(F(Read(c.fire2))); Q(F(Read(c.zoom))); Q(F(Read(c.reload)));
             B(c.isSprinting); B(c.isCrouching); B(c.isAiming);
-            B(c.IsSliding); Q(F(G(SlideTimerR, c, 0f))); Q(F(G(SlideResetR, c, 0f)));
+            B(c.IsSliding); Q(F(Get(SlideTimerR, c, 0f))); Q(F(Get(SlideResetR, c, 0f)));
             B(sl != null && sl.isCrouchSlopeSliding); B(sl != null && sl.isSteepSlopeSliding); B(sl != null && (sl.onIce || sl.onSuperIce));
             B(canWall); Q(c.wallJumpsCount.ToString()); Q(c.maxWallJumps.ToString());
             Q(canWall ? F(wn.x) : ""); Q(canWall ? F(wn.z) : "");
-            B(G(LadderR, c, false)); Q(F(c.forceFactor));
+            B(Get(LadderR, c, false)); Q(F(c.forceFactor));
             Q(F1(ga)); Q(F2(dh));
             Q(F1(Headroom(pos))); Q(F1(Ahead(pos, fwd, 0.4f))); Q(F1(Ahead(pos, fwd, 1.5f)));
             Q(F1(HealthOf(_hp))); Q(ItemName(_right)); Q(_right != null ? Ammo(_right).ToString() : ""); Q(ItemName(_left)); Q(_left != null ? Ammo(_left).ToString() : "");
