@@ -488,9 +488,9 @@ namespace StraftatTelemetry
             // Both the newer and older FishNet property names are tried. Host is checked before
             // server because a host is also a server.
             object h = Prop(null, Finder, "IsHostStarted") ?? Prop(null, Finder, "IsHost");
-            if (h is bool && (bool)h) return "host";
+            if (h is true) return "host";
             object s = Prop(null, Finder, "IsServerStarted") ?? Prop(null, Finder, "IsServer");
-            if (s is bool && (bool)s) return "server";
+            if (s is true) return "server";
             return "client";
         }
         /// <summary>

@@ -793,7 +793,6 @@ namespace StraftatTelemetry
             var cam = Cam();
             if (cam == null) return;
             var eye = cam.position;
-            var eye3 = eye;
             foreach (var p in _others)
             {
                 if (p.F == null || !p.F) continue;                // destroyed
@@ -812,7 +811,7 @@ namespace StraftatTelemetry
                 p.AimErr = Vector3.Angle(cam.forward, head - eye);
                 p.AimErrChest = Vector3.Angle(cam.forward, chest - eye);
                 var theirCam = p.F.playerCamera != null ? p.F.playerCamera.transform : p.F.transform;
-                p.AimsAtMe = Vector3.Angle(theirCam.forward, eye3 - theirCam.position);
+                p.AimsAtMe = Vector3.Angle(theirCam.forward, eye - theirCam.position);
 
                 // Item and ammo
                 p.Item = "-";
